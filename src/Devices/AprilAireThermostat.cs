@@ -199,10 +199,23 @@ namespace SOLNOTEC.Devices
 
 		internal Boolean discoverRx { get; set; }
 
+		Boolean restored;
+
+		/// <summary>Set by the hub once it has announced this thermostat with onAdd.</summary>
+		internal Boolean isRestored()
+		{
+			return restored;
+		}
+
+		internal void setRestored(Boolean value)
+		{
+			restored = value;
+		}
+
 		public override String ToString()
 		{
-			return String.Format("{0} {1}: ap:{2} aF:{3} hp:{4} cp:{5} h:{6} hs:{7} cs:{8} fr:{9} witch:{10} hasCTemp:{11}outTemp:{12} er:{13} ae:{14}",
-				base.ToString(), Name, apiMode, apiFan, heatC, coolC, hold, heatingStatus, coolingStatus, fanRunning, humidity, hasCurrentTemp, outdoorTemp, errorCode, isAvailable);
+			return String.Format("{0} {1}: ap:{2} aF:{3} hp:{4} cp:{5} h:{6} hs:{7} cs:{8} fr:{9} witch:{10} hasCTemp:{11} cTemp:{15} outTemp:{12} er:{13} ae:{14}",
+				base.ToString(), Name, apiMode, apiFan, heatC, coolC, hold, heatingStatus, coolingStatus, fanRunning, humidity, hasCurrentTemp, outdoorTemp, errorCode, isAvailable, currentTemp);
 		}
 
 		/* -------- lifecycle -------- */
@@ -387,7 +400,7 @@ namespace SOLNOTEC.Devices
 			isAvailable = false;
 
 			if (isEstablished)
-				hub.ObjectUpdate(this);
+				hub.onUpdateThermostat(this);
 		}
 
 		private void KickOff()
@@ -548,7 +561,7 @@ namespace SOLNOTEC.Devices
 				// A refused write pushes the current state back to the interface so the control
 				// does not keep showing the unsent value.
 				if (action == 1 && isEstablished)
-					hub.ObjectUpdate(this);
+					hub.onUpdateThermostat(this);
 
 				return false;
 			}
@@ -685,7 +698,7 @@ namespace SOLNOTEC.Devices
 						hub.onError?.Invoke(Name + " command was rejected by the April Aire device: " + AaStatus(nack.Status) + " (last-good value restored)");
 
 						if (isEstablished)
-							hub.ObjectUpdate(this);
+							hub.onUpdateThermostat(this);
 					}
 					break;
 			}
@@ -763,7 +776,7 @@ namespace SOLNOTEC.Devices
 				isEstablished = true;
 			}
 
-			hub.OnDeviceEstablished(this);
+			hub.onRecover(this);
 		}
 
 		private void KeepSubscribed(Boolean first)
@@ -949,7 +962,7 @@ namespace SOLNOTEC.Devices
 			// The interface is updated only when the state summary changed or a notification
 			// arrived.
 			if (notificationReceived || ToString() != before)
-				hub.ObjectUpdate(this);
+				hub.onUpdateThermostat(this);
 		}
 
 		private void Populate()

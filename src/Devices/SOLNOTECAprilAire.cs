@@ -57,7 +57,7 @@ namespace SOLNOTEC.Devices
                 // Disposal runs outside the lock, so thermostat callbacks that take thermostatLock
                 // cannot deadlock here.
                 foreach (AprilAireThermostat thermostat in lhToDispose)
-                    thermostat.dispose();
+                    thermostat.Retire();
                 isLinked = false;
                 isOnline = false;
             }
@@ -77,7 +77,7 @@ namespace SOLNOTEC.Devices
             lock (thermostatLock)
                 thermostatsToUpdate = thermostatList.Concat(retiredThermostats).ToList();
             foreach (AprilAireThermostat thermostat in thermostatsToUpdate)
-                thermostat.setConsole(console);
+                thermostat.SetOnConsole(console);
         }
         public void Link(IEnumerable<string> addresses)
         {
@@ -145,7 +145,7 @@ namespace SOLNOTEC.Devices
                             else
                             {
                                 thermostat = new AprilAireThermostat(this, target.Key, target.Value) { onException = onException };
-                                thermostat.setConsole(onConsole);
+                                thermostat.SetOnConsole(onConsole);
                                 newThermostats.Add(thermostat);
                             }
                             thermostatList.Add(thermostat);
@@ -157,14 +157,14 @@ namespace SOLNOTEC.Devices
                     foreach (AprilAireThermostat thermostat in deletedThermostats)
                     {
                         if (thermostat.isEstablished)
-                            thermostat.softCloseSocket();
+                            thermostat.CloseLink();
                         else
-                            thermostat.dispose();
+                            thermostat.Retire();
                     }
                     foreach (AprilAireThermostat thermostat in linkedThermostats)
-                        thermostat.Link(thermostat.Address, thermostat.Port);
+                        thermostat.Move(thermostat.Address, thermostat.Port);
                     foreach (AprilAireThermostat thermostat in newThermostats)
-                        thermostat.connect();
+                        thermostat.Open();
                     // Waits at least 1 second even when linkSeconds is 0 or negative. With the
                     // default 30 the loop polls every 250 ms, at most about 120 times.
                     DateTime lhLinkedUntil = DateTime.UtcNow.AddSeconds(Math.Max(1, linkSeconds));
@@ -254,8 +254,8 @@ namespace SOLNOTEC.Devices
             {
                 // The temporary object is disposed before the retired one relinks, so only one
                 // connection to the address remains.
-                thermostat.dispose();
-                lhRetiredThermostat.Link(thermostat.Address, thermostat.Port);
+                thermostat.Retire();
+                lhRetiredThermostat.Move(thermostat.Address, thermostat.Port);
                 return;
             }
             if (lhDuplicateThermostat != null)
@@ -263,7 +263,7 @@ namespace SOLNOTEC.Devices
                 onError?.Invoke(string.Format("SOLNOTECAprilAire.onReconnect, Duplicate address: {0} [{1}], Thermostat: {2} [{3}], Name: {4}", thermostat.Address, thermostat.Port, lhDuplicateThermostat.Address, lhDuplicateThermostat.Port, lhDuplicateThermostat.Name));
                 lock (thermostatLock)
                     thermostatList.Remove(thermostat);
-                thermostat.dispose();
+                thermostat.Retire();
                 return;
             }
             // Calls onAdd at most once per thermostat. The restored flag is tested and set under
@@ -302,7 +302,7 @@ namespace SOLNOTEC.Devices
                 // answers, and false when the list is empty.
                 foreach (AprilAireThermostat thermostat in Thermostats)
                 {
-                    if (thermostat.checkOnline())
+                    if (thermostat.CheckAvailabilityAndReopenIfNecessary())
                         lhOnlineCount++;
                 }
                 isOnline = lhOnlineCount > 0;

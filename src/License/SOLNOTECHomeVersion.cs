@@ -84,9 +84,9 @@ namespace SOLNOTEC.License
             Match lhMatch = Match.Empty;
             foreach (string lhSuffix in new string[] { "Professional", "Smarthome" })
             {
-                // Group 1 is the major part. Groups 2 and 3 are the next two numbers, stored as
-                // mMajor and mMinor. For "V2.8.1" that gives 2 and 8.
-                string lhPattern = Regex.Escape(lhSuffix) + @".*V(\d+)\.(\d+)\.(\d+)";
+                // Group 1 is the whole version. Groups 2 and 3 are its first two numbers, stored
+                // as mMajor and mMinor. For "V2.8.1" that gives 2.8.1, 2 and 8.
+                string lhPattern = Regex.Escape(lhSuffix) + @".*V((\d+)\.(\d+)\.\d+)";
                 lhMatch = Regex.Match(response ?? string.Empty, lhPattern);
                 if (lhMatch.Success)
                     break;
