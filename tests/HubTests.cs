@@ -23,6 +23,8 @@ namespace SOLNOTEC.Tests
             hub.onUpdate = lhDevice => record("update " + lhDevice);
             hub.onError = lhMessage => record("error " + lhMessage);
             hub.onInvalidIP = () => record("invalid");
+            hub.onBegin = () => record("onBegin");
+            hub.onEnd = () => record("onEnd");
         }
         public ThermostatStandIn unit(bool celsius, string mac = null)
         {
@@ -96,6 +98,8 @@ namespace SOLNOTEC.Tests
             Assert.Equal(1, run.count("invalid"));
             Assert.Equal(1, run.count("Unable to connect"));
             Assert.True(run.hub.isLinked && run.hub.isOnline);
+            Assert.Equal("onBegin", run.lines[0]);
+            Assert.Equal(1, run.count("onEnd"));
 
             AprilAireThermostat lhCelsius = run.thermostat(run.celsius);
             Assert.Equal("Stand-in " + run.celsius.port, lhCelsius.Name);
