@@ -63,7 +63,7 @@ namespace SOLNOTEC.Tests
         }
     }
 
-    /// <summary>A Celsius and a Fahrenheit unit linked once, with an invalid and a silent address.</summary>
+    /// <summary>A Celsius and a Fahrenheit unit (its address padded with spaces) linked once, with an invalid and a silent address.</summary>
     public class LinkedHub : HubRun
     {
         public readonly ThermostatStandIn celsius;
@@ -77,7 +77,7 @@ namespace SOLNOTEC.Tests
             lhSilent.Start();
             int lhSilentPort = ((IPEndPoint)lhSilent.LocalEndpoint).Port;
             lhSilent.Stop();
-            hub.Link(new[] { address(celsius), address(fahrenheit), "127.0.0.1:" + lhSilentPort, "300.1.2.3", address(celsius) });
+            hub.Link(new[] { address(celsius), " " + address(fahrenheit) + " ", "127.0.0.1:" + lhSilentPort, "300.1.2.3", address(celsius) });
         }
     }
 

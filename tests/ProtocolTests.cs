@@ -48,7 +48,7 @@ namespace SOLNOTEC.Tests
         [InlineData(21.3, 0x55, 21.5)]
         [InlineData(-2.5, 0xC2, -2.5)]
         [InlineData(-0.2, 0x00, 0.0)]
-        [InlineData(100.0, 0x3F, 63.0)]
+        [InlineData(100.0, 0x7F, 63.5)]
         public void Temperatures_encode_in_half_degrees(double celsius, int raw, double decoded)
         {
             Assert.Equal(raw, AprilAireProtocol.encodeTemp(celsius));

@@ -123,7 +123,7 @@ namespace SOLNOTEC.Devices
         {
             // Rounding goes to the nearest half degree, away from zero. 21.3 gives 43 halves,
             // which is 21 with the half bit set (raw 0x55).
-            int aHalves = (int)Math.Round(Math.Abs(celsius) * 2.0, MidpointRounding.AwayFromZero);
+            int aHalves = Math.Min((int)Math.Round(Math.Abs(celsius) * 2.0, MidpointRounding.AwayFromZero), 0x7F);
             // The whole degrees are capped at 63 because only 6 bits hold them. Anything hotter
             // encodes as 63 plus the half bit, so out-of-range values saturate instead of
             // wrapping.

@@ -93,7 +93,7 @@ namespace SOLNOTEC.Devices
                     onBegin?.Invoke();
                     if (isDisposed)
                         return;
-                    List<string> lhUniqueAddresses = (addresses ?? Array.Empty<string>()).Select(lhAddress => lhAddress).Where(lhAddress => lhAddress != string.Empty).Distinct().ToList();
+                    List<string> lhUniqueAddresses = (addresses ?? Array.Empty<string>()).Select(lhAddress => lhAddress?.Trim()).Where(lhAddress => lhAddress != string.Empty).Distinct().ToList();
                     List<KeyValuePair<string, int>> targetList = new List<KeyValuePair<string, int>>();
                     foreach (string lhAddress in lhUniqueAddresses)
                     {
@@ -117,6 +117,7 @@ namespace SOLNOTEC.Devices
                     List<AprilAireThermostat> deletedThermostats = new List<AprilAireThermostat>();
                     List<AprilAireThermostat> newThermostats = new List<AprilAireThermostat>();
                     List<AprilAireThermostat> linkedThermostats = new List<AprilAireThermostat>();
+                    List<AprilAireThermostat> retiringThermostats = new List<AprilAireThermostat>();
                     lock (thermostatLock)
                     {
                         // A thermostat is deleted when its address:port no longer appears in the
@@ -128,8 +129,9 @@ namespace SOLNOTEC.Devices
                             // Only established thermostats are retired. Units that never connected
                             // are dropped and disposed further down.
                             if (thermostat.isEstablished)
-                                retiredThermostats.Add(thermostat);
+                                retiringThermostats.Add(thermostat);
                         }
+                        retiredThermostats.AddRange(retiringThermostats);
                         // Targets that already have a thermostat are skipped, so relinking the
                         // same list leaves existing connections alone.
                         foreach (KeyValuePair<string, int> target in targetList.Where(isUnlinkedTarget))
@@ -156,7 +158,7 @@ namespace SOLNOTEC.Devices
                     // these calls can call back into this class.
                     foreach (AprilAireThermostat thermostat in deletedThermostats)
                     {
-                        if (thermostat.isEstablished)
+                        if (retiringThermostats.Contains(thermostat))
                             thermostat.CloseLink();
                         else
                             thermostat.Retire();
