@@ -410,19 +410,19 @@ namespace SOLNOTEC.Devices
 
 			// All configuration reads are queued at once. OnTx spaces them cSpacingMs apart, so
 			// nine reads take about 4.5 s to leave.
-			Read(8, 2);
+			Read(AprilAireProtocol.cIdentification, 2);
 
-			Read(8, 5);
-			Read(1, 1);
+			Read(AprilAireProtocol.cIdentification, 5);
+			Read(AprilAireProtocol.cSetup, 1);
 
-			Read(2, 7);
-			Read(2, 1);
-			Read(5, 2);
+			Read(AprilAireProtocol.cControl, 7);
+			Read(AprilAireProtocol.cControl, 1);
+			Read(AprilAireProtocol.cSensors, 2);
 
-			Read(7, 6);
-			Read(3, 4);
+			Read(AprilAireProtocol.cStatus, 6);
+			Read(AprilAireProtocol.cScheduling, 4);
 
-			Read(7, 1);
+			Read(AprilAireProtocol.cStatus, 1);
 
 			lateTimer?.Dispose();
 
@@ -532,19 +532,19 @@ namespace SOLNOTEC.Devices
 			}
 
 			// The sensor read doubles as a keepalive, so a live link keeps refreshing lastReply.
-			Read(5, 2);
+			Read(AprilAireProtocol.cSensors, 2);
 
 			return isAvailable;
 		}
 
 		private void Read(Byte domain, Byte attribute)
 		{
-			Send((Byte)2, domain, attribute, new Byte[0]);
+			Send(AprilAireProtocol.cReadRequest, domain, attribute, new Byte[0]);
 		}
 
 		private Boolean Write(Byte domain, Byte attribute, Byte[] list)
 		{
-			return Send((Byte)1, domain, attribute, list);
+			return Send(AprilAireProtocol.cWrite, domain, attribute, list);
 		}
 
 		private Boolean Send(Byte action, Byte domain, Byte attribute, Byte[] list)
@@ -560,7 +560,7 @@ namespace SOLNOTEC.Devices
 
 				// A refused write pushes the current state back to the interface so the control
 				// does not keep showing the unsent value.
-				if (action == 1 && isEstablished)
+				if (action == AprilAireProtocol.cWrite && isEstablished)
 					hub.onUpdateThermostat(this);
 
 				return false;
@@ -643,7 +643,7 @@ namespace SOLNOTEC.Devices
 			if (f.isNack)
 				Rejected(f);
 
-			else if (f.Action == 3 || f.Action == 5)
+			else if (f.Action == AprilAireProtocol.cReadResponse || f.Action == AprilAireProtocol.cCos)
 				ReportReceived(f);
 		}
 
@@ -679,7 +679,7 @@ namespace SOLNOTEC.Devices
 				// A refused read of the subscription list makes KeepSubscribed write the default
 				// list, but only if nothing has subscribed yet on this connection.
 				case 0x0701:                                    // subscription list read refused: write the default list
-					if (p.action == 2)
+					if (p.action == AprilAireProtocol.cReadRequest)
 						KeepSubscribed(true);
 					break;
 
@@ -690,7 +690,7 @@ namespace SOLNOTEC.Devices
 					break;
 
 				default:
-					if (p.action == 1)
+					if (p.action == AprilAireProtocol.cWrite)
 					{
 						// The message says last-good value restored because ObjectUpdate
 						// republishes the cached state. The optimistic Change has already applied
@@ -792,9 +792,9 @@ namespace SOLNOTEC.Devices
 			}
 
 			if (first)
-				Write(7, 1, cDefaultSubscribe);
+				Write(AprilAireProtocol.cStatus, 1, cDefaultSubscribe);
 
-			Write(7, 2, new Byte[] { 1 });
+			Write(AprilAireProtocol.cStatus, 2, new Byte[] { 1 });
 		}
 
 		private void ReportReceived(AprilAireFrame f)
@@ -865,7 +865,7 @@ namespace SOLNOTEC.Devices
 						gotSetpoints = apiMode != 0;
 						// A notification (action 5) reporting mode Off triggers a full setpoint
 						// re-read.
-						rereadSetpoints = f.Action == 5 && f.at(0) == 1;
+						rereadSetpoints = f.Action == AprilAireProtocol.cCos && f.at(0) == cModeOff;
 						break;
 
 					case 0x0207:                                // modes allowed
@@ -911,7 +911,7 @@ namespace SOLNOTEC.Devices
 						// Only a read reply (action 3) is compared. Any default-list entry the
 						// device has not enabled makes KeepSubscribed write the full default list
 						// first.
-						if (f.Action == 3)
+						if (f.Action == AprilAireProtocol.cReadResponse)
 						{
 							migrationProbe = true;
 
@@ -941,7 +941,7 @@ namespace SOLNOTEC.Devices
 			}
 
 			if (rereadSetpoints)
-				Read(2, 1);
+				Read(AprilAireProtocol.cControl, 1);
 
 			if (recovering)
 				sync();
@@ -1087,7 +1087,7 @@ namespace SOLNOTEC.Devices
 			isAvailable = true;
 
 			acMode = apiMode.ToString();                                // 1=off 2=heat 3=cool 4=em-heat 5=auto
-			isOn = apiMode > 1;
+			isOn = apiMode > cModeOff;
 
 			currentMode = ModeName(apiMode);
 			currentFanMode = FanName(apiFan);
@@ -1101,10 +1101,10 @@ namespace SOLNOTEC.Devices
 
 			switch (apiMode)
 			{
-				case 3:
+				case cModeCool:
 					auto.value = cool.value;
 					break;
-				case 5:
+				case cModeAuto:
 					// In Auto the displayed value is the midpoint of the band. Example: heat 20
 					// and cool 24 display 22 °C.
 					auto.value = ToDisplay((heatC + coolC) / 2.0);
@@ -1140,14 +1140,14 @@ namespace SOLNOTEC.Devices
 			if (!modes.TryGetValue(mode ?? String.Empty, out String numeric))
 				return;
 
-			if (!Write(2, 1, new Byte[] { Byte.Parse(numeric), 0, 0, 0 }))
+			if (!Write(AprilAireProtocol.cControl, 1, new Byte[] { Byte.Parse(numeric), 0, 0, 0 }))
 				return;
 
 			// The interface shows the new value optimistically. The following read confirms it or
 			// overwrites it.
 			Change(() => apiMode = int.Parse(numeric));
 
-			Read(2, 1);                                             // readback is the acknowledgement
+			Read(AprilAireProtocol.cControl, 1);                    // readback is the acknowledgement
 		}
 
 		public override void sendFanCommand(String command)
@@ -1157,12 +1157,12 @@ namespace SOLNOTEC.Devices
 			if (!fanModes.TryGetValue(command ?? String.Empty, out String numeric))
 				return;
 
-			if (!Write(2, 1, new Byte[] { 0, Byte.Parse(numeric), 0, 0 }))
+			if (!Write(AprilAireProtocol.cControl, 1, new Byte[] { 0, Byte.Parse(numeric), 0, 0 }))
 				return;
 
 			Change(() => apiFan = int.Parse(numeric));
 
-			Read(2, 1);
+			Read(AprilAireProtocol.cControl, 1);
 		}
 
 		public override void sendSmartCommand(String command)
@@ -1172,13 +1172,13 @@ namespace SOLNOTEC.Devices
 			if (!smartModes.TryGetValue(command ?? String.Empty, out String numeric))
 				return;
 
-			if (!Write(3, 4, new Byte[] { Byte.Parse(numeric), 0, 0, 0, 0, 0, 0, 0, 0, 0 }))
+			if (!Write(AprilAireProtocol.cScheduling, 4, new Byte[] { Byte.Parse(numeric), 0, 0, 0, 0, 0, 0, 0, 0, 0 }))
 				return;
 
 			// Assigns the backing field directly; the hold property setter is private.
 			Change(() => hold_ = int.Parse(numeric));
 
-			Read(3, 4);                                             // readback acknowledges the sub-element
+			Read(AprilAireProtocol.cScheduling, 4);                 // readback acknowledges the sub-element
 		}
 
 		private void Setpoint(Double? heat, Double? cool)
@@ -1192,7 +1192,7 @@ namespace SOLNOTEC.Devices
 			// sides sends nothing.
 			if (h == 0 && c == 0) return;
 
-			if (!Write(2, 1, new Byte[] { 0, 0, h, c }))
+			if (!Write(AprilAireProtocol.cControl, 1, new Byte[] { 0, 0, h, c }))
 				return;
 
 			Change(() => 
@@ -1201,7 +1201,7 @@ namespace SOLNOTEC.Devices
 				if (c != 0) coolC = AprilAireProtocol.decodeTemp(c); 
 			});
 
-			Read(2, 1);
+			Read(AprilAireProtocol.cControl, 1);
 		}
 
 		public override void setHeatTemp(Double temp)
@@ -1224,10 +1224,10 @@ namespace SOLNOTEC.Devices
 
 			switch (apiMode)
 			{
-				case 3:
+				case cModeCool:
 					setCoolTemp(temp);
 					break;
-				case 5:                                      // centre the band on the requested value, keeping its current width
+				case cModeAuto:                              // centre the band on the requested value, keeping its current width
 					// Width is at least 1 °C or 2 °F. Example: heat 68, cool 72, requested 74
 					// gives a width of 4, so the band becomes 72–76.
 					Double width = Math.Max(cool.value - heat.value, isCentigrade ? 1 : 2);
@@ -1247,7 +1247,7 @@ namespace SOLNOTEC.Devices
 
 			// Re-enabling notifications (7,2) is how a sync is requested. It goes nowhere unless
 			// the stream is ready.
-			Write(7, 2, new Byte[] { 1 });
+			Write(AprilAireProtocol.cStatus, 2, new Byte[] { 1 });
 		}
 
 		private sealed class Pending
