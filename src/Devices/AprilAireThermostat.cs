@@ -87,80 +87,30 @@ namespace SOLNOTEC.Devices
 			isAvailable = false;
 		}
 
-		Int32 port_ = 8000;
-		public Int32 Port
-		{
-			get { return port_; }
-			private set { port_ = value; }
-		}
+		public Int32 Port { get; private set; } = SOLNOTECAprilAire.cDefaultPort;
 
-		Boolean established;
-		public Boolean isEstablished
-		{
-			get { return established; }
-			private set { established = value; }
-		}
+		public Boolean isEstablished { get; private set; }
 
 		public Boolean isConnected
 		{
 			get { return streamReady; }
 		}
 
-		Int32 mode_;
-		public Int32 apiMode
-		{
-			get { return mode_; }
-			private set { mode_ = value; }
-		}
+		public Int32 apiMode { get; private set; }
 
-		Int32 fan_;
-		public Int32 apiFan
-		{
-			get { return fan_; }
-			private set { fan_ = value; }
-		}
+		public Int32 apiFan { get; private set; }
 
-		Double heat_;
-		public Double heatC
-		{
-			get { return heat_; }
-			private set { heat_ = value; }
-		}
+		public Double heatC { get; private set; }
 
-		Double cool_;
-		public Double coolC
-		{
-			get { return cool_; }
-			private set { cool_ = value; }
-		}
+		public Double coolC { get; private set; }
 
-		Int32 hold_;
-		public Int32 hold
-		{
-			get { return hold_; }
-			private set { hold_ = value; }
-		}
+		public Int32 hold { get; private set; }
 
-		Int32 allowed;
-		public Int32 modesAllowed
-		{
-			get { return allowed; }
-			private set { allowed = value; }
-		}
+		public Int32 modesAllowed { get; private set; }
 
-		Boolean away;
-		public Boolean awayAvailable
-		{
-			get { return away; }
-			private set { away = value; }
-		}
+		public Boolean awayAvailable { get; private set; }
 
-		Boolean celsius;
-		public Boolean displayCelsius
-		{
-			get { return celsius; }
-			private set { celsius = value; }
-		}
+		public Boolean displayCelsius { get; private set; }
 
 		public Int32 heatingStatus { get; private set; }
 
@@ -169,33 +119,13 @@ namespace SOLNOTEC.Devices
 		public Boolean isHeating { get { return heatingStatus >= 2; } }
 		public Boolean isCooling { get { return coolingStatus >= 2; } }
 
-		Boolean fanRunning_;
-		public Boolean fanRunning
-		{
-			get { return fanRunning_; }
-			private set { fanRunning_ = value; }
-		}
+		public Boolean fanRunning { get; private set; }
 
-		Boolean outdoorTempStatus;
-		public Boolean hasOutdoorTemp
-		{
-			get { return outdoorTempStatus; }
-			private set { outdoorTempStatus = value; }
-		}
+		public Boolean hasOutdoorTemp { get; private set; }
 
-		Double outdoorC_;
-		public Double outdoorTemp
-		{
-			get { return outdoorC_; }
-			private set { outdoorC_ = value; }
-		}
+		public Double outdoorTemp { get; private set; }
 
-		Int32 errorCode_;
-		public Int32 errorCode
-		{
-			get { return errorCode_; }
-			private set { errorCode_ = value; }
-		}
+		public Int32 errorCode { get; private set; }
 
 		internal Boolean discoverRx { get; set; }
 
@@ -1175,8 +1105,7 @@ namespace SOLNOTEC.Devices
 			if (!Write(AprilAireProtocol.cScheduling, 4, new Byte[] { Byte.Parse(numeric), 0, 0, 0, 0, 0, 0, 0, 0, 0 }))
 				return;
 
-			// Assigns the backing field directly; the hold property setter is private.
-			Change(() => hold_ = int.Parse(numeric));
+			Change(() => hold = int.Parse(numeric));
 
 			Read(AprilAireProtocol.cScheduling, 4);                 // readback acknowledges the sub-element
 		}

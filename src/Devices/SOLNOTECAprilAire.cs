@@ -18,8 +18,6 @@ namespace SOLNOTEC.Devices
         public const int cCheckSeconds = 60;
 
         private volatile bool isDisposed;
-        private int maLinkSeconds = 30;
-        private int maReconnectSeconds = 3600;
         /// <summary>
         /// thermostatLock guards both lists. operationLock makes whole Link calls run one after
         /// another.
@@ -39,8 +37,8 @@ namespace SOLNOTEC.Devices
         /// change the live list.
         /// </summary>
         public List<AprilAireThermostat> Thermostats { get { lock (thermostatLock) return thermostatList.ToList(); } }
-        public int linkSeconds { get { return maLinkSeconds; } set { maLinkSeconds = value; } }
-        public int reconnectSeconds { get { return maReconnectSeconds; } set { maReconnectSeconds = value; } }
+        public int linkSeconds { get; set; } = 30;
+        public int reconnectSeconds { get; set; } = 3600;
         public override void Dispose()
         {
             onConsole?.Invoke("SOLNOTECAprilAire.Dispose");
