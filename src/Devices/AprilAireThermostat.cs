@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Crestron.SimplSharp;
 using SOLNOTEC.Support;
 
 namespace SOLNOTEC.Devices
@@ -34,7 +33,7 @@ namespace SOLNOTEC.Devices
 		private readonly object transportLock = new object();
 		private readonly List<byte> rxBuffer = new List<byte>();
 		private readonly Dictionary<byte, Pending> pending = new Dictionary<byte, Pending>();
-		private Boolean bootingReconnect;
+		private Boolean relinkPending;
 		private SOLNOTECTcp tcp;
 		private PCQueue<byte[]> frames;
 		private SOLNOTECTimer settleTimer;
@@ -240,7 +239,7 @@ namespace SOLNOTEC.Devices
 
 			lock (transportLock)
 			{
-				bootingReconnect = false;
+				relinkPending = false;
 				retryTimer?.Dispose();
 				retryTimer = null;
 			}
@@ -394,34 +393,34 @@ namespace SOLNOTEC.Devices
 			{
 				SOLNOTECTcp linkRef = tcp;
 
-				// bootingReconnect stops a second CloseThenSync from overlapping one already
+				// relinkPending stops a second CloseThenSync from overlapping one already
 				// waiting to relink. The transport object is kept and only unlinked and relinked.
-				if (linkStopping || linkRef == null || bootingReconnect)
+				if (linkStopping || linkRef == null || relinkPending)
 					return;
 
-				bootingReconnect = true;
+				relinkPending = true;
 				streamReady = false;
 				linkStartedAt = DateTime.UtcNow;
 
 				linkRef.UnLink();
 
 				retryTimer?.Dispose();
-				retryTimer = new SOLNOTECTimer(ReingestTcp, cGapSeconds, false, false);
+				retryTimer = new SOLNOTECTimer(RelinkTcp, cGapSeconds, false, false);
 			}
 		}
 
-		private void ReingestTcp()
+		private void RelinkTcp()
 		{
-			onConsole?.Invoke("ReingestTcp: reingesting " + Name);
+			onConsole?.Invoke("RelinkTcp: relinking " + Name);
 			lock (transportLock)
 			{
 				SOLNOTECTcp linkRef = tcp;
 
-				// A CloseLink in the meantime clears bootingReconnect, so a pending relink after
+				// A CloseLink in the meantime clears relinkPending, so a pending relink after
 				// close does nothing.
-				if (!bootingReconnect)
+				if (!relinkPending)
 					return;
-				bootingReconnect = false;
+				relinkPending = false;
 
 				if (!linkStopping && linkRef != null)
 					linkRef.Link(Address, Port, false);
@@ -622,7 +621,7 @@ namespace SOLNOTEC.Devices
 				default:
 					if (p.action == AprilAireProtocol.cWrite)
 					{
-						// The message says last-good value restored because ObjectUpdate
+						// The message says last-good value restored because onUpdateThermostat
 						// republishes the cached state. The optimistic Change has already applied
 						// the value, so the readback that follows must correct it.
 						hub.onError?.Invoke(Name + " command was rejected by the April Aire device: " + AaStatus(nack.Status) + " (last-good value restored)");
@@ -1051,12 +1050,12 @@ namespace SOLNOTEC.Devices
 				outdoorTemp = ToDisplay(outdoorC);
 		}
 
-		private void Change(Action level)
+		private void Change(Action change)
 		{
 			onConsole?.Invoke("Change: changing " + Name);
 			lock (rxLock)
 			{
-				level();
+				change();
 				PopulateReport();
 			}
 		}
