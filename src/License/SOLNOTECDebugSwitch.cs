@@ -22,8 +22,8 @@ namespace SOLNOTEC.License
         /// This placeholder stays until Start reads a version from the embedded info resource.
         /// </summary>
         private string mDriverVersion = "{LICENSE-REQUIRED}";
-        private SOLNOTECFileFlag lixDev;
-        private SOLNOTECFileFlag lixDbg;
+        private SOLNOTECFileFlag driverFlag;
+        private SOLNOTECFileFlag wildcardFlag;
 
         public SOLNOTECDebugSwitch(Assembly assembly, string module, bool atStart)
         {
@@ -41,8 +41,8 @@ namespace SOLNOTEC.License
         public void Dispose ()
         {
             onConsole?.Invoke ("SOLNOTECDebugSwitch.Dispose");
-            lixDev?.Dispose ();
-            lixDbg?.Dispose ();
+            driverFlag?.Dispose ();
+            wildcardFlag?.Dispose ();
             Logger?.Stop ();
         }
         public void Start()
@@ -55,9 +55,9 @@ namespace SOLNOTEC.License
             onConsole?.Invoke("SOLNOTECDebugSwitch.Start, Name: " + lhName);
             if (debug)
                 CrestronConsole.PrintLine(title + ", " + driverVersion + ": debugging enabled");
-            lixDev = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDevelopment, lhName);
-            lixDbg = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDevelopment, SOLNOTECLicensePaths.cWildcard);
-            foreach (SOLNOTECFileFlag lhFlag in new SOLNOTECFileFlag[] { lixDev, lixDbg })
+            driverFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDevelopment, lhName);
+            wildcardFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDevelopment, SOLNOTECLicensePaths.cWildcard);
+            foreach (SOLNOTECFileFlag lhFlag in new SOLNOTECFileFlag[] { driverFlag, wildcardFlag })
             {
                 lhFlag.onException = fileOnException;
                 lhFlag.onChanged = fileOnChanged;
@@ -73,7 +73,7 @@ namespace SOLNOTEC.License
             onConsole?.Invoke("SOLNOTECDebugSwitch.fileOnChanged");
             // debug comes from atStart, so when that is true, removing the flag files never turns
             // debugging off.
-            bool debugging = debug || lixDev?.isSet == true || lixDbg?.isSet == true;
+            bool debugging = debug || driverFlag?.isSet == true || wildcardFlag?.isSet == true;
             // Only real transitions are printed and reported, so repeated file events stay quiet.
             if (debugging == isOn)
                 return;
