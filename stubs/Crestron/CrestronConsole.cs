@@ -27,14 +27,3 @@ namespace Crestron.SimplSharp
         }
     }
 }
-
-// The library names these SDK namespaces; nothing in them is called.
-namespace Crestron.SimplSharp.CrestronSockets
-{
-    internal static class CrestronSocketsNamespace { }
-}
-
-namespace Crestron.SimplSharp.Net
-{
-    internal static class NetNamespace { }
-}

@@ -1,11 +1,5 @@
-using Crestron.SimplSharp;                          	// For Basic SIMPL# Classes
-using Crestron.SimplSharp.CrestronSockets;
-using Crestron.SimplSharp.Net;
-
-
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.API;
-using SOLNOTEC.SDK.Socket;
 using SOLNOTEC.SDK.Extension;
 
 

@@ -1,5 +1,0 @@
-// The device files name this namespace; nothing in it is called.
-namespace SOLNOTEC.SDK.Socket
-{
-    internal static class SDKSocket { }
-}
